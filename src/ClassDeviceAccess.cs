@@ -158,7 +158,7 @@ namespace PriroVan
                 lRecLine = SendCommand("{ParGetAll}", true);
                 if (lRecLine != "")
                 {
-                    deviceSettings = (String2DevSettings(lRecLine));
+                    deviceSettings = String2DevSettings(lRecLine);
                 }
             }
 
@@ -236,21 +236,13 @@ namespace PriroVan
 
         private string BuildSingleSettingStrStr(string varName, string varValue, string endOfLine)
         {
-            string retText;
-
-            retText = "{ParSetStr " + varName + " " + varValue + "}" + endOfLine;
-
-            return retText;
+            return "{ParSetStr " + varName + " " + varValue + "}" + endOfLine;
         }
 
 
         private string BuildSingleSettingStrInt(string varName, int varValue, string endOfLine)
         {
-            string retText;
-
-            retText = "{ParSetInt " + varName + " " + varValue.ToString() + "}" + endOfLine;
-
-            return retText;
+            return "{ParSetInt " + varName + " " + varValue.ToString() + "}" + endOfLine;
         }
 
         public string[] EnumComPorts()
@@ -340,11 +332,7 @@ namespace PriroVan
                     individualVals = lRecLine.Split(' ');
                     if (individualVals[1] == varName)
                     {
-                        retVal = 0;
-                        if (individualVals[1] == varName)
-                        {
-                            retVal = UInt32.Parse(individualVals[2]);
-                        }
+                        retVal = UInt32.Parse(individualVals[2]);
                     }
                 }
             }
