@@ -1,6 +1,5 @@
 using System;
 using System.IO.Ports;
-using System.Linq;
 using System.Threading;
 
 namespace PriroVan
@@ -130,7 +129,7 @@ namespace PriroVan
                 deviceSettings.timeToFS = 1;
             }
 
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < deviceSettings.fs.Length; i++)
             {
                 if (deviceSettings.fs[i] < 800)
                 {
@@ -301,7 +300,7 @@ namespace PriroVan
                     if (individualVals[1] == varName)
                     {
                         retVal = "";
-                        for (int i = 2; i < individualVals.Count(); i++)
+                        for (int i = 2; i < individualVals.Length; i++)
                         {
                             if (retVal == "")
                             {
